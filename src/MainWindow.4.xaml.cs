@@ -1,0 +1,28 @@
+using System.IO.Ports;
+using System.Windows;
+using System.Windows.Controls;
+using FTD2XX_NET;
+
+namespace Remoter {
+	/// <summary>
+	/// Interaction logic for windowmain.xaml
+	/// </summary>
+	public partial class MainWindow : Window {
+
+		private void sliderNumRfButtonPush_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
+			// ValueChanged can fire while the XAML is still loading, before the label field is
+			// assigned, so a null label is skipped.
+			if (tbNumRfButtonPushValue != null) {
+				// The cast truncates toward zero, so 4.9 shows as 4.
+				tbNumRfButtonPushValue.Text = string.Format("{0}", (int)sliderNumRfButtonPush.Value);
+			}
+		}
+
+		private void sliderNumArmletLostTimeout_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
+			if (tbNumArmletLostTimeoutValue != null) {
+				tbNumArmletLostTimeoutValue.Text = string.Format("{0}", (int)sliderNumArmletLostTimeout.Value);
+			}
+		}
+
+	}
+}

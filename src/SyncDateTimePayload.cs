@@ -1,0 +1,36 @@
+using System;
+
+namespace Remoter
+{
+    public class SyncDateTimePayload : Payload
+    {
+        private DateTime dt;
+
+        public SyncDateTimePayload(DateTime dateTime)
+        {
+            dt = dateTime;
+        }
+
+        public override byte[] ToArray()
+        {
+            byte[] a = new byte[sizeof(Int32)];
+
+            DateTime loc = dt.Add(TimeZone.CurrentTimeZone.GetUtcOffset(dt));
+            DateTime ses = new DateTime(1970, 1, 1, 1, 0, 0);
+
+            long unixTime = (loc.ToFileTime() - ses.ToFileTime()) / 10000000;
+
+            a[0] = (byte)((unixTime >> 0) & 0xFF);
+            a[1] = (byte)((unixTime >> 8) & 0xFF);
+            a[2] = (byte)((unixTime >> 16) & 0xFF);
+            a[3] = (byte)((unixTime >> 24) & 0xFF);
+
+            return a;
+        }
+
+        public override DataHeader.RemoterDataType Type
+        {
+            get { return DataHeader.RemoterDataType.REMOTER_DATA_TYPE_SYNC_DATETIME; }
+        }
+    }
+}
