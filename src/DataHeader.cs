@@ -188,5 +188,8 @@ namespace Remoter
             REMOTER_FLAG_FIRST = 0x01,
             REMOTER_FLAG_LAST = 0x02
         };
+
+        public const byte FLAG_FIRST = (byte)RemoterHeaderFlags.REMOTER_FLAG_FIRST;
+        public const byte FLAG_LAST = (byte)RemoterHeaderFlags.REMOTER_FLAG_LAST;
     }
 }
