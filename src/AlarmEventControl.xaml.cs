@@ -42,10 +42,30 @@ namespace Remoter
 
         private bool isConfigChanging = false;
 
+        /// <summary>
+        /// Audio messages the audio combo offers (arrayAudio1 and on).
+        /// </summary>
+        private const int numAudioMessages = 4;
+
         public AlarmEventControl()
         {
             InitializeComponent();
             FillList();
+            FillModes();
+        }
+
+        /// <summary>
+        /// Each relay combo lists the RelayModes in enum order, as SelectedIndex is the mode.
+        /// </summary>
+        private void FillModes()
+        {
+            foreach (ComboBox cbx in new ComboBox[] { cbxRelayMode1, cbxRelayMode2, cbxRelayMode3, cbxRelayMode4 })
+            {
+                foreach (EventMatrix.RelayModes mode in Enum.GetValues(typeof(EventMatrix.RelayModes)))
+                    cbx.Items.Add(LanguageManager.Translate.GetValue(string.Format("arrayRelays{0}", (int)mode + 1), "Content"));
+            }
+            for (int i = 1; i <= numAudioMessages; i++)
+                cbxAudioIndex.Items.Add(LanguageManager.Translate.GetValue(string.Format("arrayAudio{0}", i), "Content"));
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace Remoter
 
             string[] languageIds = LanguageContext.GetLanguageIds();
             var defaultLanguageId = null as string;
-            var keyRemoter = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\TELL\easyAID\Remoter");
+            var keyRemoter = Registry.CurrentUser.OpenSubKey(MainWindow.SettingsPath);
             if (keyRemoter != null)
             {
                 try
@@ -102,7 +102,7 @@ namespace Remoter
             RegistryKey key = null;
             try
             {
-                key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\TELL\easyAID\Remoter", true);
+                key = Registry.CurrentUser.OpenSubKey(MainWindow.SettingsPath, true);
             }
             catch
             {
@@ -112,7 +112,7 @@ namespace Remoter
             {
                 try
                 {
-                    key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\TELL\easyAID\Remoter");
+                    key = Registry.CurrentUser.CreateSubKey(MainWindow.SettingsPath);
                 }
                 catch
                 {
