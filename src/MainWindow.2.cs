@@ -198,6 +198,17 @@ namespace Remoter
         #endregion
 
         #region Messaging
+
+        /// <summary>
+        /// One bit per console type: bit N is ConsolePayload.ConsoleType N.
+        /// </summary>
+        private enum StateBufferIndex
+        {
+            General = 1 << (int)ConsolePayload.ConsoleType.GENERAL,
+            Gsm = 1 << (int)ConsolePayload.ConsoleType.GSM_MODULE,
+            Dtmf = 1 << (int)ConsolePayload.ConsoleType.DTMF,
+            Event = 1 << (int)ConsolePayload.ConsoleType.EVENT
+        }
       
         /// <summary>
         /// Each checked message category sets its flag bit. The combined value indexes
@@ -931,33 +942,35 @@ namespace Remoter
         #region GPRS Settings
         private void GprsConfigToScreen(ConfigBuilder cb)
         {
-            // Dictionary.Add throws if two configs share a name. Only array, U8, U16 and U32
-            // configs are copied, and arrays are decoded as ASCII strings.
-            Dictionary<string, object> gprsConfigs = new Dictionary<string, object>();
-            foreach (ConfigBase c in cb.ConfigList)
+            DisplayGprsSettings(GprsConfigFile.FromConfigs(cb.ConfigList));
+        }
+
+        private Dictionary<string, object> ParseGprsSettings(byte[] data)
+        {
+            return GprsConfigFile.Parse(data);
+        }
+
+        /// <summary>
+        /// Shows the name/value pairs on the GPRS tab for editing; null (a file that could not be
+        /// read) shows the load error and leaves the list as it is.
+        /// </summary>
+        private void DisplayGprsSettings(Dictionary<string, object> settings)
+        {
+            if (settings == null)
             {
-                if (c is ConfigArray)
-                {
-                    ConfigArray ca = c as ConfigArray;
-                    gprsConfigs.Add(ca.Name, Encoding.ASCII.GetString(ca.ConfigValue));
-                }
-                else if (c is ConfigU8)
-                {
-                    ConfigU8 ca = c as ConfigU8;
-                    gprsConfigs.Add(ca.Name, ca.ConfigValue);
-                }
-                else if (c is ConfigU16)
-                {
-                    ConfigU16 ca = c as ConfigU16;
-                    gprsConfigs.Add(ca.Name, ca.ConfigValue);
-                }
-                else if (c is ConfigU32)
-                {
-                    ConfigU32 ca = c as ConfigU32;
-                    gprsConfigs.Add(ca.Name, ca.ConfigValue);
-                }
+                MessageBox.Show(LanguageManager.Translate.GetValue("msgConfigLoadError", "Message"), "Remoter");
+                return;
             }
-            DisplayGprsSettings(gprsConfigs);
+            gprsSettings.Clear();
+            foreach (KeyValuePair<string, object> setting in settings)
+            {
+                gprsSettings.Add(new GprsConfigFile.Entry(setting.Key, setting.Value));
+            }
+        }
+
+        public ObservableCollection<GprsConfigFile.Entry> GprsSettings
+        {
+            get { return gprsSettings; }
         }
 
         private void btnGprsLoad_Click(object sender, RoutedEventArgs e)

@@ -7,8 +7,8 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using CommunicationHandler;
-using DeviceConnector;
+using static Remoter.CommunicationHandler;
+using static Remoter.DeviceConnector;
 using LanguageManager;
 using Microsoft.Win32;
 

@@ -18,6 +18,24 @@ namespace Remoter {
 			}
 		}
 
+		private void sliderIncomingCallRingerDuration_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
+			if (tbIncomingCallRingerDuration != null) {
+				tbIncomingCallRingerDuration.Text = string.Format("{0}", (int)sliderIncomingCallRingerDuration.Value);
+			}
+		}
+
+		private void sliderIncomingCallRingerVolume_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
+			if (tbIncomingCallRingerVolume != null) {
+				tbIncomingCallRingerVolume.Text = string.Format("{0}", (int)sliderIncomingCallRingerVolume.Value);
+			}
+		}
+
+		private void sliderCallDuration_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
+			if (tbCallDuration != null) {
+				tbCallDuration.Text = string.Format("{0}", (int)sliderCallDuration.Value);
+			}
+		}
+
 		private void sliderNumArmletLostTimeout_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
 			if (tbNumArmletLostTimeoutValue != null) {
 				tbNumArmletLostTimeoutValue.Text = string.Format("{0}", (int)sliderNumArmletLostTimeout.Value);

@@ -46,6 +46,7 @@ namespace Remoter
         private ObservableCollection<EventListDescriptor> eventListDescriptors = new ObservableCollection<EventListDescriptor>();
         private ObservableCollection<FileListDescriptor> fileListDescriptors = new ObservableCollection<FileListDescriptor>();
         private ObservableCollection<LanguageManager.LanguageDescriptor> languageDescriptors = new ObservableCollection<LanguageManager.LanguageDescriptor>();
+        private ObservableCollection<GprsConfigFile.Entry> gprsSettings = new ObservableCollection<GprsConfigFile.Entry>();
 
         private bool isConnected = false;
         private bool isServerConnected = false;
