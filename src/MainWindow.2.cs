@@ -11,6 +11,7 @@ using System.Collections.ObjectModel;
 using System.Windows.Controls.Primitives;
 using System.Globalization;
 using System.IO;
+using System.Net;
 using LanguageManager;
 
 namespace Remoter
@@ -565,6 +566,47 @@ namespace Remoter
             // The internet path closes the FTDI connector and creates no new one here; only the
             // connection type is switched.
             comHandler.ConnectionType = CommunicationHandler.ConnectionTypes.INTERNET;
+        }
+
+        /// <summary>
+        /// Connects through the relay server to the module with the given serial; a host, port or
+        /// serial that cannot be used is reported as a failed connection.
+        /// </summary>
+        private void btnInternetConn_Click(object sender, RoutedEventArgs e)
+        {
+            SaveSettings(false);
+            btnInternetConn.IsEnabled = false;
+            rbConnUsb.IsEnabled = false;
+            rbConnModem.IsEnabled = false;
+            if (deviceConnector != null)
+            {
+                deviceConnector.Close();
+                deviceConnector = null;
+            }
+            try
+            {
+                IPAddress[] addresses = Dns.GetHostAddresses(ngcInternetIP.ContentString.Trim());
+                IPEndPoint endPoint = new IPEndPoint(addresses[0], Convert.ToInt32(ngcInternetPort.ContentString.Trim()));
+                deviceConnector = new TexDeviceConnector(this.Dispatcher, endPoint, Convert.ToInt32(ngcInternetSerial.ContentString.Trim()));
+            }
+            catch (Exception)
+            {
+                deviceConnector_Connected(false, null);
+                return;
+            }
+            deviceConnector.Connected += new DeviceConnector.ConnectedEvent(deviceConnector_Connected);
+            deviceConnector.ServerConnected += new DeviceConnector.ServerConnectedEvent(deviceConnector_ServerConnected);
+            deviceConnector.Disconnected += new DeviceConnector.DisconnectedEvent(deviceConnector_Disconnected);
+            comHandler.DeviceConnector = deviceConnector;
+        }
+
+        private void btnInternetDisConn_Click(object sender, RoutedEventArgs e)
+        {
+            btnInternetDisConn.IsEnabled = false;
+            if (deviceConnector != null)
+            {
+                deviceConnector.Close();
+            }
         }
         #endregion
 
