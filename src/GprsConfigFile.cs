@@ -73,5 +73,47 @@ namespace Remoter
             }
             return FromConfigs(payload.ConfigList);
         }
+
+        /// <summary>
+        /// The file Parse reads back, each value written with the type it was read with; null when
+        /// a value does not fit its type or the settings do not fit one file.
+        /// </summary>
+        public static byte[] ToFile(IEnumerable<Entry> entries)
+        {
+            ConfigPayload payload = new ConfigPayload();
+            try
+            {
+                foreach (Entry entry in entries)
+                {
+                    object value = Convert.ChangeType(entry.Value, entry.ValueType, CultureInfo.InvariantCulture);
+                    ConfigBase config;
+                    if (value is byte)
+                    {
+                        config = new ConfigU8(entry.Name, (byte)value);
+                    }
+                    else if (value is ushort)
+                    {
+                        config = new ConfigU16(entry.Name, (ushort)value);
+                    }
+                    else if (value is uint)
+                    {
+                        config = new ConfigU32(entry.Name, (uint)value);
+                    }
+                    else
+                    {
+                        config = new ConfigArray(entry.Name, Encoding.ASCII.GetBytes((string)value));
+                    }
+                    if (!payload.Add(config))
+                    {
+                        return null;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+            return payload.ToArray();
+        }
     }
 }

@@ -1015,6 +1015,56 @@ namespace Remoter
             get { return gprsSettings; }
         }
 
+        private void btnGprsLogin_Click(object sender, RoutedEventArgs e)
+        {
+            if (deviceConnector.IsConnected)
+            {
+                WindowGprsPassword w = new WindowGprsPassword(this, comHandler);
+                if (w.ShowDialog() == true)
+                {
+                    EnableControls(null, false);
+                    comHandler.ForceCommand(CommunicationHandler.ComCommand.COM_CMD_CHECK_GPRS_PW, true);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The downloaded gprs.cfg is not saved to a file: the GET_FILE result shows it on the tab.
+        /// </summary>
+        private void btnGprsReadSettings_Click(object sender, RoutedEventArgs e)
+        {
+            if (deviceConnector.IsConnected)
+            {
+                pbComGprs.Value = 0;
+                pbComGprs.Maximum = 255;
+                isSaveDownloadedFile = false;
+                EnableControls(null, false);
+                comHandler.FileOpFilename = gprsConfigName;
+                comHandler.ForceCommand(CommunicationHandler.ComCommand.COM_CMD_GET_FILE, true);
+            }
+        }
+
+        private void btnGprsWriteSettings_Click(object sender, RoutedEventArgs e)
+        {
+            if (deviceConnector.IsConnected)
+            {
+                byte[] fileData = GprsConfigFile.ToFile(gprsSettings);
+                if (fileData == null)
+                {
+                    MessageBox.Show(LanguageManager.Translate.GetValue("msgConfigSaveError", "Message"), "Remoter");
+                    return;
+                }
+                pbComGprs.Value = 0;
+                pbComGprs.Maximum = fileData.Length;
+                EnableControls(null, false);
+                // No queued file upload follows this one.
+                fileUploadList = null;
+                comHandler.FileOpFilename = gprsConfigName;
+                comHandler.FileBuilder = FileBuilder.FromArray(fileData);
+                comHandler.ForceCommand(CommunicationHandler.ComCommand.COM_CMD_FILE, true);
+            }
+        }
+
         private void btnGprsLoad_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog ofd = new OpenFileDialog();

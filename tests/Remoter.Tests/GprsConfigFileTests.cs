@@ -6,7 +6,7 @@ using Xunit;
 namespace Remoter.Tests
 {
     /// <summary>
-    /// gprs.cfg as the GPRS tab reads it from the module.
+    /// gprs.cfg as the GPRS tab reads it from the module and writes it back.
     /// </summary>
     public class GprsConfigFileTests
     {
@@ -34,6 +34,27 @@ namespace Remoter.Tests
             byte[] file = SampleFile();
             Assert.Null(GprsConfigFile.Parse(file.Take(file.Length - 1).ToArray()));
             Assert.Null(GprsConfigFile.Parse(file.Concat(new byte[] { 0 }).ToArray()));
+        }
+
+        [Fact]
+        public void EditedSettingsAreWrittenWithTheTypesTheyWereReadWith()
+        {
+            List<GprsConfigFile.Entry> shown = GprsConfigFile.Parse(SampleFile()).Select(s => new GprsConfigFile.Entry(s.Key, s.Value)).ToList();
+            shown[0].Value = "apn.other";
+            shown[2].Value = "9000";
+
+            Dictionary<string, object> written = GprsConfigFile.Parse(GprsConfigFile.ToFile(shown));
+
+            Assert.Equal("apn.other", written["APN"]);
+            Assert.Equal((byte)2, written["Mode"]);
+            Assert.Equal((ushort)9000, written["Port"]);
+            Assert.Equal(123456789u, written["Serial"]);
+
+            shown[1].Value = "300";
+            Assert.Null(GprsConfigFile.ToFile(shown));
+            shown[1].Value = "2";
+            shown[0].Value = new string('x', 250);
+            Assert.Null(GprsConfigFile.ToFile(shown));
         }
     }
 }
