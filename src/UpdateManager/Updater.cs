@@ -222,7 +222,7 @@ namespace UpdateManager {
                 catch { }
                 if (version.Length == 0 || version.Equals(fileDescriptor.Version)) {
                     try {
-                        string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+                        string path = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
                         if (path.StartsWith(@"file:\")) {
                             path = path.Substring(6);
                         }
