@@ -1036,6 +1036,7 @@ namespace Remoter
             if (deviceConnector.IsConnected)
             {
                 pbComGprs.Value = 0;
+                // gprs.cfg is one settings payload, under 255 bytes.
                 pbComGprs.Maximum = 255;
                 isSaveDownloadedFile = false;
                 EnableControls(null, false);
