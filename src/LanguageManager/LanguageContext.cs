@@ -63,7 +63,7 @@ namespace LanguageManager {
                 languageDataProviderDefault.Refresh();
                 languageDataProvider.Refresh();
             }
-            else if (!newLanguageId.Equals(languageId) || languageDataProvider.Source == null) {
+            else if (!newLanguageId.Equals(languageId)) {
                 languageId = newLanguageId;
                 languageDataProvider.Source = GetLanguageUri(languageId);
             }
