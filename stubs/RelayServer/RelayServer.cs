@@ -116,6 +116,7 @@ namespace RelayServer
                             key[15] = key[2] = packet[5];
                             continue;
                         }
+                        bool isData = false;
                         switch (packet[1])
                         {
                             case 5:
@@ -139,6 +140,7 @@ namespace RelayServer
                                 break;
                             case 46:
                             case 110:
+                                isData = true;
                                 message.Clear();
                                 messageLength = packet[10];
                                 for (int k = 0; k < Math.Min(messageLength, 3); k++)
@@ -148,13 +150,14 @@ namespace RelayServer
                                 break;
                             case 62:
                             case 126:
+                                isData = true;
                                 for (int k = 0; k < 13 && message.Count < messageLength; k++)
                                 {
                                     message.Add(packet[2 + k]);
                                 }
                                 break;
                         }
-                        if ((packet[1] == 46 || packet[1] == 110 || packet[1] == 62 || packet[1] == 126) && message.Count == messageLength && messageLength > 0)
+                        if (isData && message.Count == messageLength && messageLength > 0)
                         {
                             output.AddRange(DataFrames(packet, message, ref packetCounter, key));
                             messageLength = 0;
