@@ -742,6 +742,17 @@ namespace Remoter
         }
 
         /// <summary>
+        /// Creates the rows for the number of zones typed beside the button; fewer than one zone
+        /// creates nothing.
+        /// </summary>
+        private void btnAddZones_Click(object sender, RoutedEventArgs e)
+        {
+            int numZone = Convert.ToInt32(nudNumZones.Value);
+            if (numZone >= 1)
+                AddZones(numZone);
+        }
+
+        /// <summary>
         /// Builds one row per event type that is shown in the combo box. The prompt quotes the
         /// count of all types, so more rows may be promised than are created.
         /// </summary>
