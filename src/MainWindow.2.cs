@@ -12,6 +12,7 @@ using System.Windows.Controls.Primitives;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using LanguageManager;
 
 namespace Remoter
@@ -585,7 +586,7 @@ namespace Remoter
             }
             try
             {
-                IPAddress[] addresses = Dns.GetHostAddresses(ngcInternetIP.ContentString.Trim());
+                IPAddress[] addresses = Array.FindAll(Dns.GetHostAddresses(ngcInternetIP.ContentString.Trim()), a => a.AddressFamily == AddressFamily.InterNetwork);
                 IPEndPoint endPoint = new IPEndPoint(addresses[0], Convert.ToInt32(ngcInternetPort.ContentString.Trim()));
                 deviceConnector = new TexDeviceConnector(this.Dispatcher, endPoint, Convert.ToInt32(ngcInternetSerial.ContentString.Trim()));
             }
