@@ -65,13 +65,10 @@ namespace Remoter
                 eventTypesList.Add(c);
             }
 
-            DateTime dateTime70 = new DateTime(1970, 1, 1, 1, 0, 0);
-            // TimeStampStart is seconds; times 10000000 gives 100 ns file time ticks, added to the
-            // local file time of the base date.
-            DateTime dateTime = DateTime.FromFileTime(eventListItem.TimeStampStart * 10000000L + dateTime70.ToFileTime());
-            // Subtracting the current UTC offset undoes the local conversion, e.g. a stamp of 3600
-            // with a +1 h offset shows 1970.01.01. 01:00:00.
-            dateTime = dateTime.Subtract(TimeZone.CurrentTimeZone.GetUtcOffset(dateTime));
+            DateTime dateTime70 = new DateTime(1970, 1, 1, 0, 0, 0);
+            // TimeStampStart is seconds of the module's wall clock since the base date, whatever the
+            // time zone of this machine, e.g. a stamp of 3600 shows 1970.01.01. 01:00:00.
+            DateTime dateTime = dateTime70.AddSeconds(eventListItem.TimeStampStart);
             dateTimeString = dateTime.ToString("yyyy.MM.dd. HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         }
 

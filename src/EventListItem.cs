@@ -167,11 +167,6 @@ namespace Remoter
 				array[index + 1] = (byte)(((int)eventFlagList[i] >> 8) & 0xFF);
 				index += 2;
 			}
-			// Only the low 16 bits of id, smsIndex and audioIndex are kept. For example, 70000 is
-			// written as 4464.
-			array[index] = (byte)(id & 0xFF);
-			array[index + 1] = (byte)((id >> 8) & 0xFF);
-			index += 2;
 			array[index] = (byte)((timeStampStart) & 0xFF);
 			array[index + 1] = (byte)((timeStampStart >> 8) & 0xFF);
 			array[index + 2] = (byte)((timeStampStart >> 16) & 0xFF);
@@ -182,6 +177,11 @@ namespace Remoter
 			array[index + 2] = (byte)((timeStampEnd >> 16) & 0xFF);
 			array[index + 3] = (byte)((timeStampEnd >> 24) & 0xFF);
 			index += 4;
+			// Only the low 16 bits of id, smsIndex and audioIndex are kept. For example, 70000 is
+			// written as 4464.
+			array[index] = (byte)(id & 0xFF);
+			array[index + 1] = (byte)((id >> 8) & 0xFF);
+			index += 2;
 			array[index] = (byte)(smsIndex & 0xFF);
 			array[index + 1] = (byte)((smsIndex >> 8) & 0xFF);
 			index += 2;

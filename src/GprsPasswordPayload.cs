@@ -36,10 +36,11 @@ namespace Remoter
 
         public static GprsPasswordPayload FromArray(byte[] array)
         {
-            int firstIndex = Array.IndexOf(array, (byte)0);
+            // A field filled to its last byte has no zero byte behind it.
+            int firstIndex = Array.IndexOf(array, (byte)0, 0, 16);
             int secondIndex = Array.IndexOf(array, (byte)0, 16);
-            return new GprsPasswordPayload(ASCIIEncoding.ASCII.GetString(array, 0, firstIndex),
-                                           ASCIIEncoding.ASCII.GetString(array, 16, secondIndex - 16));
+            return new GprsPasswordPayload(ASCIIEncoding.ASCII.GetString(array, 0, firstIndex < 0 ? 16 : firstIndex),
+                                           ASCIIEncoding.ASCII.GetString(array, 16, (secondIndex < 0 ? array.Length : secondIndex) - 16));
         }
 
         public override DataHeader.RemoterDataType Type

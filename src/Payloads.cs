@@ -423,7 +423,7 @@ namespace Remoter
             if (array != null)
             {
                 payload = new ConsolePayload();
-                while(array.Length > 2)
+                while(array.Length >= 2)
                 {
                     ConsoleType consoleType = (ConsoleType)array[0];
                     int len = array[1];
@@ -984,10 +984,8 @@ namespace Remoter
                     {
                         dateTimeValue = 0;
                     }
-                    DateTime date_Timeref = new DateTime(1970, 1, 1, 1, 0, 0); // DateTime format is in UTC with local offset of 1
-                    payload.date_Time = DateTime.FromFileTime((dateTimeValue * 10000000) + date_Timeref.ToFileTime());
-
-                    payload.date_Time = payload.date_Time.Subtract(TimeZone.CurrentTimeZone.GetUtcOffset(payload.date_Time));
+                    DateTime date_Timeref = new DateTime(1970, 1, 1, 0, 0, 0); // Seconds of the module's wall clock
+                    payload.date_Time = date_Timeref.AddSeconds(dateTimeValue);
 
                     pos += 4;
 
@@ -1085,8 +1083,7 @@ namespace Remoter
                     {
                         dateTimeValue = 0;
                     }
-                    payload.iqRF1_Remote_TimeStamp = DateTime.FromFileTime((dateTimeValue * 10000000) + date_Timeref.ToFileTime());
-                    payload.iqRF1_Remote_TimeStamp = payload.iqRF1_Remote_TimeStamp.Subtract(TimeZone.CurrentTimeZone.GetUtcOffset(payload.date_Time));
+                    payload.iqRF1_Remote_TimeStamp = date_Timeref.AddSeconds(dateTimeValue);
                     pos += 4;
 
                     dateTimeValue = ((array[pos + 3] << 24) | (array[pos + 2] << 16) | (array[pos + 1] << 8) | array[pos]);
@@ -1094,8 +1091,7 @@ namespace Remoter
                     {
                         dateTimeValue = 0;
                     }
-                    payload.iqRF2_Remote_TimeStamp = DateTime.FromFileTime((dateTimeValue * 10000000) + date_Timeref.ToFileTime());
-                    payload.iqRF2_Remote_TimeStamp = payload.iqRF2_Remote_TimeStamp.Subtract(TimeZone.CurrentTimeZone.GetUtcOffset(payload.date_Time));
+                    payload.iqRF2_Remote_TimeStamp = date_Timeref.AddSeconds(dateTimeValue);
                     pos += 4;
 
                     payload.iqRF1_Remote_Version = Convert.ToDecimal((array[pos + 0] >> 4) * 10 + (array[pos + 0] & 0xF)) / 10;

@@ -38,6 +38,9 @@ namespace Remoter.Tests
             Assert.Equal(8, second.Id);
             Assert.Equal(3, second.SmsIndex);
             Assert.Equal("123418110100001", Encoding.ASCII.GetString(second.Cid));
+            Assert.Equal(wire.GetRange(EventListItem.Length, EventListItem.Length).ToArray(), second.ToArray());
+            // The module counts seconds of its own wall clock from 1970-01-01 00:00.
+            Assert.Equal("1970.01.01. 00:16:41", new EventListDescriptor(second).DateTimeString);
 
             wire.RemoveAt(wire.Count - 1);
             Assert.Null(EventListBuilder.FromArray(wire.ToArray()));

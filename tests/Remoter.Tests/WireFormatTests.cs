@@ -47,6 +47,7 @@ namespace Remoter.Tests
         public void StatusIsReadFromTheModulesNinetyBytes()
         {
             byte[] status = new byte[90];
+            status[0] = 0xE8; status[1] = 0x03;
             status[4] = 3; status[5] = 2; status[6] = 0x2C; status[7] = 0x01;
             status[8] = 0xE9; status[9] = 0x07; status[10] = 5; status[11] = 17;
             Encoding.ASCII.GetBytes("V2.3 beta").CopyTo(status, 12);
@@ -61,6 +62,9 @@ namespace Remoter.Tests
             StatusPayload payload = StatusPayload.FromArray(status);
 
             Assert.Equal(new[] { 2, 3, 300 }, payload.FirmwareVersion);
+            // The module clock is seconds of wall-clock time from 1970-01-01 00:00, as the clock sync sets it.
+            Assert.Equal(new DateTime(1970, 1, 1, 0, 16, 40), payload.Date_Time);
+            Assert.Equal(status.Take(4), new SyncDateTimePayload(payload.Date_Time).ToArray());
             Assert.Equal(new DateTime(2025, 5, 17), payload.FirmwareDate);
             Assert.Equal("V2.3 beta", payload.FirmwareVersionString);
             Assert.True(payload.IsCharging && payload.IsSim1Present && payload.IsSimPinReq);
@@ -163,6 +167,11 @@ namespace Remoter.Tests
             Assert.Equal("123456789", parsed.Id);
             Assert.Equal("secret", parsed.Password);
             Assert.Equal(DataHeader.RemoterDataType.REMOTER_DATA_TYPE_CHECK_GPRS_PW, parsed.Type);
+
+            // Fields filled to the last byte have no zero byte behind them.
+            parsed = GprsPasswordPayload.FromArray(new GprsPasswordPayload("1234567890123456", "abcdefghijklmnopqrst").ToArray());
+            Assert.Equal("1234567890123456", parsed.Id);
+            Assert.Equal("abcdefghijklmnopqrst", parsed.Password);
         }
     }
 }
