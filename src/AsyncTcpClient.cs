@@ -65,6 +65,7 @@ namespace Remoter {
                     client.Connect(endPoint);
                     isConnected = true;
                 } catch (Exception ex) {
+                    client.Close();
                     Debug.WriteLine(ex.Message);
                 }
 
@@ -86,6 +87,10 @@ namespace Remoter {
                             // loop below and disconnects.
                             ns.ReadTimeout = 1000;
                             while (client.Connected) {                                    
+                                // A peer that closed the connection leaves the socket readable
+                                // with nothing to read.
+                                if (client.Client.Poll(0, SelectMode.SelectRead) && !ns.DataAvailable)
+                                    break;
                                 // Drains everything currently available, so one ReadEvent may
                                 // carry several network reads joined together.
                                 while (ns.DataAvailable) {
@@ -113,6 +118,8 @@ namespace Remoter {
                 } else
                     ConnectedHandler(false);
             });
+            // A background thread, so an open connection does not keep the program running.
+            thread.IsBackground = true;
             thread.Start();
         }
 
@@ -141,7 +148,8 @@ namespace Remoter {
                     DisconnectedHandler();
                 }
             
-                if (client != null && client.Connected)
+                // A closed TcpClient has no Client socket left, and Connected would throw.
+                if (client != null && client.Client != null && client.Connected)
                     client.Close();
             }
         }

@@ -30,6 +30,7 @@ namespace Remoter
         };
 
         private Queue<byte> recvQueue = new Queue<byte>();
+        private readonly byte[] readPacketTypes = { 3, 21, 46, 62, 110, 126 };
         private Queue<byte> sendDataQueue = new Queue<byte>();
 
         public event AsyncTcpClient.ConnectedEventHandler ConnectedEvent;
@@ -136,6 +137,8 @@ namespace Remoter
 
                     if ((array[0] != '{') || (array[17] != '}'))
                     {
+                        // A stray byte: dropped, so the next frame can come to the head.
+                        recvQueue.Dequeue();
                         break;
                     }
 
@@ -145,12 +148,18 @@ namespace Remoter
                     aes.CalcDecodeKey(decodingKey);
                     aes.Decode(data, decodingKey);
 
-                    if ((data[0] != '[') || (data[15] != ']') || (data[1] != packetType))
+                    // A frame that is no packet, or a packet of a type never read here, is dropped.
+                    bool isRead = (data[0] == '[') && (data[15] == ']') && (Array.IndexOf(readPacketTypes, data[1]) >= 0);
+
+                    if (isRead && (data[1] != packetType))
                     {
                         break;
                     }
 
-                    packet = data;
+                    if (isRead)
+                    {
+                        packet = data;
+                    }
 
                     for (int i = 0; i < 18; ++i)
                     {
@@ -255,6 +264,12 @@ namespace Remoter
                 if (packet == null)
                 {
                     packet = GetPacket(46);
+                }
+
+                // A following packet whose first packet has already timed out is dropped.
+                if (packet == null && GetPacket(126) == null)
+                {
+                    GetPacket(62);
                 }
 
                 if (packet != null)
@@ -364,7 +379,8 @@ namespace Remoter
 
                         hasEcho = true;
                         echo = 0;
-                        startTime = startTime.AddMilliseconds(timeout);
+                        // Counted from this send, so the echo wait sums no negative times.
+                        startTime = moment;
                     }
 
                     if (hasEcho)
@@ -412,7 +428,8 @@ namespace Remoter
 
         private void client_ConnectedEvent(bool isConnected)
         {
-            if (ConnectedEvent != null)
+            // The link runs whether or not anybody listens for the connection.
+            if (ConnectedEvent != null || isConnected)
             {
                 ((AsyncTcpClient.MethodInvokerB1)delegate(bool isConn)
                 {
@@ -432,6 +449,8 @@ namespace Remoter
 
         private void client_DisconnectedEvent()
         {
+            // The link is down before anybody hears of it.
+            isConnected = false;
             if (DisconnectedEvent != null)
             {
                 ((AsyncTcpClient.MethodInvoker)delegate

@@ -34,6 +34,93 @@ namespace Remoter.Tests
             Assert.Equal(Hex("00112233445566778899aabbccddeeff"), block);
         }
 
+        /// <summary>
+        /// A frame as the relay server sends it. The clients below have group and id 0, so their
+        /// key is all zeros.
+        /// </summary>
+        private static byte[] Frame(int packetType)
+        {
+            byte[] packet = new byte[16];
+            packet[0] = (byte)'[';
+            packet[1] = (byte)packetType;
+            packet[9] = 3;
+            packet[15] = (byte)']';
+            new Aes().Encode(packet, new byte[16]);
+            return new byte[] { (byte)'{' }.Concat(packet).Concat(new byte[] { (byte)'}' }).ToArray();
+        }
+
+        [Fact]
+        public void ThePeerClosingTheConnectionEndsIt()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            AsyncTcpClient client = new AsyncTcpClient((IPEndPoint)server.LocalEndpoint);
+            ManualResetEvent disconnected = new ManualResetEvent(false);
+            client.DisconnectedEvent += delegate { disconnected.Set(); };
+            try
+            {
+                client.Connect();
+                server.AcceptTcpClient().Close();
+                Assert.True(disconnected.WaitOne(5000));
+                Assert.False(client.IsConnected);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void WithNoConnectedSubscriberTheLinkStartsAndEndsWhenItsTestAckGetsNoEcho()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            TexClient client = new TexClient((IPEndPoint)server.LocalEndpoint, 0, 0x123, 0, 0, 0x456);
+            ManualResetEvent disconnected = new ManualResetEvent(false);
+            client.DisconnectedEvent += delegate { disconnected.Set(); };
+            try
+            {
+                client.Connect();
+                using (TcpClient module = server.AcceptTcpClient())
+                {
+                    NetworkStream stream = module.GetStream();
+                    stream.ReadTimeout = 5000;
+                    Assert.Equal((byte)'{', (byte)stream.ReadByte());
+                    Assert.True(disconnected.WaitOne(20000));
+                    Assert.False(client.IsConnected);
+                }
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void AStrayByteAndAnUnknownPacketDoNotHoldUpTheAuthenticationRequest()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            TexClient client = new TexClient((IPEndPoint)server.LocalEndpoint, 0, 0x123, 0, 0, 0x456);
+            ManualResetEvent serverConnected = new ManualResetEvent(false);
+            client.ServerConnectedEvent += delegate { serverConnected.Set(); };
+            try
+            {
+                client.Connect();
+                using (TcpClient module = server.AcceptTcpClient())
+                {
+                    byte[] sent = new byte[] { 0x00 }.Concat(Frame(99)).Concat(Frame(3)).ToArray();
+                    module.GetStream().Write(sent, 0, sent.Length);
+                    Assert.True(serverConnected.WaitOne(5000));
+                }
+            }
+            finally
+            {
+                client.Disconnect();
+                server.Stop();
+            }
+        }
+
         [Fact]
         public void DataGoesThroughTheRelayServerAndComesBackUntilTheServerDrops()
         {
@@ -82,7 +169,7 @@ namespace Remoter.Tests
                 server.Dispose();
             }
 
-            // A write to the dropped connection fails, which ends the link.
+            // The link ends once the server drops it; a write to the dropped connection fails too.
             for (int tries = 0; tries < 20 && !disconnected.WaitOne(200); tries++)
             {
                 client.SendData(new byte[40]);
