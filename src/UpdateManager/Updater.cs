@@ -165,16 +165,22 @@ namespace UpdateManager {
                 Uri uri = new Uri(string.Format("{0}/{1}/{2}", baseUrl, productId, filename));
                 WebRequest request = WebRequest.Create(uri);
                 request.Method = "GET";
-                WebResponse response = request.GetResponse();
-                StreamReader stream = new StreamReader(response.GetResponseStream());
-                reval = new byte[response.ContentLength];
-                int pos = 0;
-                do {
-                    pos += stream.BaseStream.Read(reval, pos, reval.Length - pos);
-                    DownloadStateHandler(filename, allOffset + pos, allSize);
-                } while (pos != reval.Length);
-                stream.Close();
-                response.Close();
+                using (WebResponse response = request.GetResponse())
+                using (StreamReader stream = new StreamReader(response.GetResponseStream())) {
+                    reval = new byte[response.ContentLength];
+                    int pos = 0;
+                    do {
+                        int read = stream.BaseStream.Read(reval, pos, reval.Length - pos);
+                        // The server closed the connection before the announced length came.
+                        if (read == 0 && reval.Length > 0) {
+                            throw new IOException();
+                        }
+                        pos += read;
+                        DownloadStateHandler(filename, allOffset + pos, allSize);
+                    } while (pos != reval.Length);
+                    stream.Close();
+                    response.Close();
+                }
             }
             catch (Exception) {
                 reval = null;
@@ -188,9 +194,10 @@ namespace UpdateManager {
             FileDescriptors fileDescriptors = null;
             XmlDocument xmlDocument = DownloadUpdateDescriptor();
             if (xmlDocument != null) {
-                XmlNodeList xmlNodes = xmlDocument.ChildNodes;
-                if (xmlNodes.Count == 1 && xmlNodes[0].Name.Equals("Products")) {
-                    foreach (XmlNode node in xmlNodes[0].ChildNodes) {
+                // The root element, whatever declaration or comments stand beside it.
+                XmlElement xmlRoot = xmlDocument.DocumentElement;
+                if (xmlRoot != null && xmlRoot.Name.Equals("Products")) {
+                    foreach (XmlNode node in xmlRoot.ChildNodes) {
                         if (node.Name.Equals(productId)) {
                             string productName = node.Attributes["ProductName"].Value;
                             fileDescriptors = BuildFileDescriptorFromXml(node.ChildNodes, productId, productName);
@@ -215,7 +222,8 @@ namespace UpdateManager {
                 try {
                     string extent = Path.GetExtension(fileDescriptor.FileName).ToLower();
                     if (extent.Equals(".exe") || extent.Equals(".dll")) {
-                        AssemblyName assemblyName = AssemblyName.GetAssemblyName(fileDescriptor.FileName);
+                        // The file in the program folder, not in the working directory.
+                        AssemblyName assemblyName = AssemblyName.GetAssemblyName(Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath), fileDescriptor.FileName));
                         version = assemblyName.Version.ToString();
                     }
                 }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Remoter.Tests
@@ -27,6 +28,7 @@ namespace Remoter.Tests
             string updates = Path.Combine(folder, "download", "updates");
             Directory.CreateDirectory(Path.Combine(updates, ProductId));
             File.WriteAllText(Path.Combine(updates, "updates.xml"),
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
                 "<Products>" +
                 "<OtherProduct ProductName=\"Other\"><File Name=\"other.txt\" Length=\"1\" Crc=\"1\" /></OtherProduct>" +
                 "<" + ProductId + " ProductName=\"Remoter\">" +
@@ -71,6 +73,29 @@ namespace Remoter.Tests
             Assert.True(updater.UpdateFile(ProductId, target, "update_same.txt"));
             Assert.Equal("abc", File.ReadAllText(Path.Combine(target, "update_same.txt")));
             Assert.False(updater.UpdateFile(ProductId, target, "missing.txt"));
+        }
+
+        [Fact]
+        public async Task ADownloadCutShortFailsInsteadOfHanging()
+        {
+            TcpListener shortServer = new TcpListener(IPAddress.Loopback, 0);
+            shortServer.Start();
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ((IPEndPoint)shortServer.LocalEndpoint).Port);
+            Task<bool> update = Task.Run(() => new UpdateManager.Updater(false).UpdateFile(ProductId, folder, "update_same.txt"));
+            using (TcpClient client = shortServer.AcceptTcpClient())
+            {
+                NetworkStream stream = client.GetStream();
+                StreamReader head = new StreamReader(stream);
+                while (head.ReadLine().Length > 0)
+                {
+                }
+                byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 10\r\nConnection: close\r\n\r\nabc");
+                stream.Write(answer, 0, answer.Length);
+            }
+            shortServer.Stop();
+
+            Assert.Same(update, await Task.WhenAny(update, Task.Delay(10000)));
+            Assert.False(await update);
         }
 
         [Fact]
