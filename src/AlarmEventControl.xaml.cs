@@ -70,14 +70,17 @@ namespace Remoter
 
         /// <summary>
         /// The selected position is restored by index, not by item. If the rebuilt list is a
-        /// different length, the same index can point at another event type.
+        /// different length, the same index can point at another event type. Restoring it is no
+        /// user's choice, so the type's defaults are not applied.
         /// </summary>
         public void ReloadItems()
         {
             int ind = cbAlarmEventControlType.SelectedIndex;
             cbAlarmEventControlType.Items.Clear();
             FillList();
+            isConfigChanging = true;
             cbAlarmEventControlType.SelectedIndex = ind;
+            isConfigChanging = false;
         }
 
         #region Dependency properties
@@ -104,6 +107,9 @@ namespace Remoter
         private static void EventDescriptorChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             AlarmEventControl aec = d as AlarmEventControl;
+            // A detached matrix leaves nothing to load.
+            if (aec.EventDescriptor == null)
+                return;
             aec.isConfigChanging = true;
             EventMatrix em = aec.EventDescriptor;
             em.Aec = aec;
@@ -580,26 +586,27 @@ namespace Remoter
 
         /// <summary>
         /// Seconds go to milliseconds here, so 2.5 gives 2500. Convert.ToInt32 rounds a decimal
-        /// half to even and throws OverflowException above int.MaxValue.
+        /// half to even and throws OverflowException above int.MaxValue. A load, which shows 0 for
+        /// a relay that is not MonoStable, writes nothing back.
         /// </summary>
         private void nudMsInterval1_ValueChanged(object sender, EventArgs e)
         {
-            if (EventDescriptor != null)
+            if (EventDescriptor != null && !isConfigChanging)
                 EventDescriptor.RelayInfo[0].MonoStable_Ms = Convert.ToInt32(nudMsInterval1.Value * 1000);
         }
         private void nudMsInterval2_ValueChanged(object sender, EventArgs e)
         {
-            if (EventDescriptor != null)
+            if (EventDescriptor != null && !isConfigChanging)
                 EventDescriptor.RelayInfo[1].MonoStable_Ms = Convert.ToInt32(nudMsInterval2.Value * 1000);
         }
         private void nudMsInterval3_ValueChanged(object sender, EventArgs e)
         {
-            if (EventDescriptor != null)
+            if (EventDescriptor != null && !isConfigChanging)
                 EventDescriptor.RelayInfo[2].MonoStable_Ms = Convert.ToInt32(nudMsInterval3.Value * 1000);
         }
         private void nudMsInterval4_ValueChanged(object sender, EventArgs e)
         {
-            if (EventDescriptor != null)
+            if (EventDescriptor != null && !isConfigChanging)
                 EventDescriptor.RelayInfo[3].MonoStable_Ms = Convert.ToInt32(nudMsInterval4.Value * 1000);
         }
 

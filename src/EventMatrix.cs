@@ -311,6 +311,14 @@ namespace Remoter
                                         ret = check;
                                     }
                                 }
+                                else
+                                {
+                                    ret = false;
+                                }
+                            }
+                            else
+                            {
+                                ret = false;
                             }
                         }
                     }

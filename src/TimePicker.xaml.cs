@@ -13,19 +13,20 @@ namespace Remoter
     public partial class TimePicker : UserControl
     {
         /// <summary>
-        /// Hour is not coerced; the change callback only shows it clamped to 0..23, so the property
-        /// itself can hold values such as 24 or -1 after repeated increments.
+        /// Hour is coerced to 0..23, so it holds what the box shows, also after repeated increments
+        /// or a typed 99.
         /// </summary>
         public static readonly DependencyProperty HourProperty = DependencyProperty.Register("Hour", typeof(int), typeof(TimePicker),
-            new UIPropertyMetadata(new PropertyChangedCallback(HourProperyChanged)));
+            new UIPropertyMetadata(0, new PropertyChangedCallback(HourProperyChanged),
+                new CoerceValueCallback(delegate (DependencyObject d, object value) { return Math.Min(Math.Max((int)value, 0), 23); })));
 
 
         /// <summary>
-        /// Minute behaves like Hour: the stored value is not clamped, and only the displayed text
-        /// is limited to 0..59.
+        /// Minute behaves like Hour and is coerced to 0..59.
         /// </summary>
         public static readonly DependencyProperty MinuteProperty = DependencyProperty.Register("Minute", typeof(int), typeof(TimePicker),
-            new UIPropertyMetadata(new PropertyChangedCallback(MinuteProperyChanged)));
+            new UIPropertyMetadata(0, new PropertyChangedCallback(MinuteProperyChanged),
+                new CoerceValueCallback(delegate (DependencyObject d, object value) { return Math.Min(Math.Max((int)value, 0), 59); })));
 
         /// <summary>
         /// Set by TextGotFocus and read by the arrow handlers and the timer; while it is null the
@@ -95,8 +96,7 @@ namespace Remoter
         }
 
         /// <summary>
-        /// Formats with two digits and clamps for display; for example Hour = 7 shows "07" and Hour
-        /// = 25 shows "23".
+        /// Formats with two digits and clamps for display; for example Hour = 7 shows "07".
         /// </summary>
         private static void HourProperyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -272,7 +272,8 @@ namespace Remoter
 
         /// <summary>
         /// The first step happens right away on press; the timer then repeats it every interval
-        /// until the button is released.
+        /// until the button is released. The arrow captures the mouse, so the release reaches it
+        /// wherever the pointer is, and losing the capture stops the repeat as well.
         /// </summary>
         private void btnUp_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
@@ -286,11 +287,13 @@ namespace Remoter
                 IncrementDecrementMinute(Key.Up);
                 StartTimerUp();
             }
+            btnUp.CaptureMouse();
         }
 
         private void btnUp_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             StopTimer();
+            btnUp.ReleaseMouseCapture();
         }
 
         private void btnDown_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -305,9 +308,20 @@ namespace Remoter
                 IncrementDecrementMinute(Key.Down);
                 StartTimerDown();
             }
+            btnDown.CaptureMouse();
         }
 
         private void btnDown_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            StopTimer();
+            btnDown.ReleaseMouseCapture();
+        }
+
+        /// <summary>
+        /// An arrow losing the mouse capture, or a box losing the keyboard focus while a key is
+        /// held, never sees the release, so the repeat stops here.
+        /// </summary>
+        private void AutoRepeat_Lost(object sender, RoutedEventArgs e)
         {
             StopTimer();
         }

@@ -89,8 +89,9 @@ namespace Remoter
                             tb.Text = c.ContentString.Substring(i, 1);
                         }
                     }
-                    // The baseline is copied from ContentArray, not from the string, so both
-                    // properties must hold matching data.
+                    // The baseline and the cells rebuilt below come from ContentArray, so it takes
+                    // the new string first.
+                    c.SetValue(ContentArrayProperty, Encoding.ASCII.GetBytes(c.ContentString.Substring(0, c.Length)));
                     c.baseContentArray = new byte[c.Length];
                     Array.Copy(c.ContentArray, c.baseContentArray, c.Length);
 
@@ -352,14 +353,14 @@ namespace Remoter
 
 
         /// <summary>
-        /// Turns spaces into zero bytes in the array held by ContentArrayProperty and returns that
-        /// array.
+        /// A copy of the array held by ContentArrayProperty with spaces turned into zero bytes; the
+        /// held array stays as it is.
         /// </summary>
         public byte[] ContentArrayZeroPadded
         {
             get
             {
-                byte[] buffer = (byte[])this.GetValue(ContentArrayProperty);
+                byte[] buffer = (byte[])((byte[])this.GetValue(ContentArrayProperty)).Clone();
                 for (int i = 0; i < buffer.Length; i++)
                 {
                     if (buffer[i] == ' ') buffer[i] = 0;
@@ -369,7 +370,7 @@ namespace Remoter
         }
         /// <summary>
         /// Maps the click to a cell by dividing by the fixed cell width. A click at X = 30 with
-        /// width 14 selects cell 2.
+        /// width 14 selects cell 2; a click right of the last cell selects the last cell.
         /// </summary>
         private void UserControl_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
@@ -380,7 +381,7 @@ namespace Remoter
                 this.Focus();
             }
 
-            cursorIndex = System.Convert.ToInt32(Math.Floor(e.GetPosition(sender as IInputElement).X / columnWidth));
+            cursorIndex = Math.Min(System.Convert.ToInt32(Math.Floor(e.GetPosition(sender as IInputElement).X / columnWidth)), this.Length - 1);
 
             Redraw();
         }
@@ -407,13 +408,15 @@ namespace Remoter
             if (e.Key == Key.Back)
             {
                 // In hex mode Backspace only clears cells and never shifts them. It steps left
-                // first, unless it is on the last cell and that cell is filled.
+                // first, unless it is on the last cell and that cell is filled, and clears the
+                // cell it then stands on.
                 if (IsHex)
                 {
                     if (right != null | current.Text.Equals(this.DefaultChar.ToString()))
                     {
                         if (cursorIndex > 0) this.cursorIndex--;
                     }
+                    current = FindTextBlock(cursorIndex);
                     current.Text = this.DefaultChar.ToString();
                     this.ContentArray[cursorIndex] = (byte)this.DefaultChar;
                 }

@@ -28,7 +28,10 @@ namespace LanguageManager {
                         bitmapImage = new BitmapImage();
                         bitmapImage.BeginInit();
                         bitmapImage.StreamSource = stream.BaseStream;
+                        // Decoded at once, so the file can be closed.
+                        bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
                         bitmapImage.EndInit();
+                        stream.Close();
                     }
                     catch { }
                 }
@@ -40,6 +43,7 @@ namespace LanguageManager {
                         bitmapImage = new BitmapImage();
                         bitmapImage.BeginInit();
                         bitmapImage.StreamSource = streamInfo.Stream;
+                        bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
                         bitmapImage.EndInit();
                         streamInfo.Stream.Close();
                     }
@@ -53,6 +57,7 @@ namespace LanguageManager {
                         bitmapImage = new BitmapImage();
                         bitmapImage.BeginInit();
                         bitmapImage.StreamSource = streamInfo.Stream;
+                        bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
                         bitmapImage.EndInit();
                         streamInfo.Stream.Close();
                     }

@@ -18,6 +18,11 @@ namespace LanguageManager {
                 if (value.IsAbsoluteUri) {
                     watcher.Path = Path.GetDirectoryName(value.OriginalString);
                     watcher.Filter = Path.GetFileName(value.OriginalString);
+                    // Handlers of an earlier Source come off first, so each change reloads once.
+                    watcher.Changed -= new FileSystemEventHandler(file_Changed);
+                    watcher.Deleted -= new FileSystemEventHandler(file_Changed);
+                    watcher.Created -= new FileSystemEventHandler(file_Changed);
+                    watcher.Renamed -= new RenamedEventHandler(file_Renamed);
                     watcher.Changed += new FileSystemEventHandler(file_Changed);
                     watcher.Deleted += new FileSystemEventHandler(file_Changed);
                     watcher.Created += new FileSystemEventHandler(file_Changed);
