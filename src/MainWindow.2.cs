@@ -154,12 +154,17 @@ namespace Remoter
         {
             if (deviceConnector.IsConnected)
             {
-                // Directory.GetFiles without a pattern lists every file in the top folder only,
-                // not in subfolders. The files go up in the order of that array, starting at index
-                // 0.
-                fileUploadList = Directory.GetFiles("C:\\easyAID_Files");
-                fileUploadIndex = 0;
-                UploadNextFile();
+                // The user picks the folder, starting at the usual one. Directory.GetFiles without a
+                // pattern lists every file in the top folder only, not in subfolders. The files go
+                // up in the order of that array, starting at index 0.
+                System.Windows.Forms.FolderBrowserDialog fbd = new System.Windows.Forms.FolderBrowserDialog();
+                fbd.SelectedPath = "C:\\easyAID_Files";
+                if (fbd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                {
+                    fileUploadList = Directory.GetFiles(fbd.SelectedPath);
+                    fileUploadIndex = 0;
+                    UploadNextFile();
+                }
             }
         }
 

@@ -82,7 +82,7 @@ namespace Remoter
 			{
 				// An invalid session or missing authentication clears the handshake so that
 				// ComProcess sends HELO again.
-				if (!isHandShaked)
+				if (isHandShaked)
 					RemoterMessage("Reconnection...\r\n");
 				isHandShaked = false;
 			}
@@ -363,10 +363,10 @@ namespace Remoter
 										{
 											// The shown text box mirrors the current buffer, so
 											// the same number of leading characters is removed
-											// from it to keep both identical; the cut goes through
-											// the selection.
+											// from it to keep both identical; the selection is
+											// emptied, not cut, so the clipboard stays as it is.
 											this.tbxStateMessages.Select(0, startIndex);
-											this.tbxStateMessages.Cut();
+											this.tbxStateMessages.SelectedText = string.Empty;
 										}
 
 									}
@@ -418,8 +418,6 @@ namespace Remoter
 						{
 							pbCom.Value = pbCom.Maximum;
 						}
-						MessageBox.Show(Translate.GetValue("msgUploadError", "Message"), "Remoter");
-						EnableControls(null, true);
 					}
 				}
 				if (cmd == ComCommand.COM_CMD_GET_FILE)
@@ -529,7 +527,7 @@ namespace Remoter
 						pbGSMModuleStateSignalStrength.Value = sp.SignalStrength;
 						tbGSMModuleStateSIM1ProviderValue.Text = sp.Sim1_ProviderName;
 						#region Radio Info
-						tbIQRFInternalVerVal.Text = string.Format("{0:0.0} °C", sp.Temperature);
+						tbIQRFInternalVerVal.Text = sp.IqRF_Internal_Version.ToString();
 						// Zero version or battery values mean no remote unit and are shown as a
 						// dash.
 						if (sp.IqRF1_Remote_Version == 0)

@@ -309,12 +309,10 @@ namespace Remoter
 
 					if (stateIndex == stateBufferIndex)
 					{
-						// Selects the last toRemoveLength characters of the text box and keeps
-						// only those as its text. This is the same count as was cut from the
-						// buffer, but taken from the end of the box rather than its start.
-						tbxStateMessages.Select(tbxStateMessages.Text.Length - toRemoveLength, toRemoveLength);
-						tbxStateMessages.Text = tbxStateMessages.SelectedText;
-						tbxStateMessages.SelectedText = null;
+						// Removes the first toRemoveLength characters of the text box, the same
+						// count as was cut from the start of the buffer, so the box keeps mirroring it.
+						tbxStateMessages.Select(0, toRemoveLength);
+						tbxStateMessages.SelectedText = string.Empty;
 					}
 				}
 				// Scrolls to the end only when nothing is selected, so a user reading or copying a
