@@ -79,7 +79,7 @@ namespace Remoter
         Random random = new Random(0);
         ManualResetEvent comWait = new ManualResetEvent(false);
         Byte sessionId = 0;
-        Byte packedId = 1;
+        Byte nextPacketId = 1;
         String password = "1111";
         String simPin = null;
         Boolean isWaitingForSimCheck = false;
@@ -412,8 +412,8 @@ namespace Remoter
 
         private byte GetNextPacketId()
         {
-            byte currentPacketId = packedId;
-            packedId++;
+            byte currentPacketId = nextPacketId;
+            nextPacketId++;
 
             return currentPacketId;
         }

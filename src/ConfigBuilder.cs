@@ -78,7 +78,7 @@ namespace Remoter
         /// Maps a stored type byte to the enum and throws for anything else; Load's catch then
         /// returns null.
         /// </summary>
-        private static ConfigBase.RemoterConfigType Conv_(byte val)
+        private static ConfigBase.RemoterConfigType ToConfigType(byte val)
         {
             ConfigBase.RemoterConfigType ret;
 
@@ -111,10 +111,10 @@ namespace Remoter
         /// </summary>
         public static ConfigBuilder Load(string filename)
         {
-            ConfigBuilder _ret = null;
+            ConfigBuilder result = null;
             try
             {
-                ConfigBuilder ret = new ConfigBuilder();                
+                ConfigBuilder builder = new ConfigBuilder();                
                 DataSet ds = new DataSet();
                 DataTable tbl;
 
@@ -133,13 +133,13 @@ namespace Remoter
                     tbl = ds.Tables[0];
                     if (tbl.TableName.Equals("Config"))
                     {
-                        uint ar = 0xdeadbeef;
+                        uint configCrc = 0xdeadbeef;
                         foreach (DataRow dr in tbl.Rows)
                         {
                             ConfigBase cb = null;
 
                             string name = (string)dr["name"];
-                            ConfigBase.RemoterConfigType type = Conv_((byte)dr["Type"]);
+                            ConfigBase.RemoterConfigType type = ToConfigType((byte)dr["Type"]);
                             byte[] value = (byte[])dr["Value"];
 
                             byte[] ab = Encoding.ASCII.GetBytes(name);
@@ -147,7 +147,7 @@ namespace Remoter
                             Array.Copy(ab, s, ab.Length);
                             s[ab.Length] = (byte)type;
                             Array.Copy(value, 0, s, ab.Length + 1, value.Length);
-                            ar += GetCrc(s);
+                            configCrc += GetCrc(s);
 
                             switch (type)
                             {
@@ -166,15 +166,15 @@ namespace Remoter
                             }
                             if (cb != null)
                             {
-                                ret.Add(cb);
+                                builder.Add(cb);
                             }
                             else
                             {
-                                ret = null;
+                                builder = null;
                                 break;
                             }
                         }
-                        if (ret != null)
+                        if (builder != null)
                         {
                             tbl = ds.Tables[1];
                             if (tbl.TableName.Equals("Application"))
@@ -183,15 +183,15 @@ namespace Remoter
                                 {
                                     DataRow dr = tbl.Rows[0];
 
-                                    ret.Version = (decimal)dr["Version"];
+                                    builder.Version = (decimal)dr["Version"];
                                     // The invariant culture keeps the checksum text identical to
                                     // the one Save hashed, whatever the locale.
-                                    byte[] b = Encoding.ASCII.GetBytes(ret.Version.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                                    ar += GetCrc(b);
+                                    byte[] b = Encoding.ASCII.GetBytes(builder.Version.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                    configCrc += GetCrc(b);
 
-                                    if (ar == (uint)dr["ConfigCrc"])
+                                    if (configCrc == (uint)dr["ConfigCrc"])
                                     {
-                                        _ret = ret;
+                                        result = builder;
                                     }
                                 }
                             }
@@ -203,7 +203,7 @@ namespace Remoter
             {
             }
 
-            return _ret;
+            return result;
         }
 
         /// <summary>
@@ -220,7 +220,7 @@ namespace Remoter
             tbl.Columns.Add("Type", System.Type.GetType("System.Byte"));
             tbl.Columns.Add("Value", System.Type.GetType("System.Byte[]"));
 
-            uint ar = 0xdeadbeef;
+            uint configCrc = 0xdeadbeef;
 
             foreach (ConfigBase cb in configList)
             {
@@ -237,7 +237,7 @@ namespace Remoter
                 Array.Copy(bb, 0, s, ab.Length + 1, bb.Length);                
 
                 tbl.Rows.Add(new object[] { cb.Name, (byte)cb.ConfigType, bb });
-                ar += GetCrc(s);
+                configCrc += GetCrc(s);
             }
 
             ds.Tables.Add(tbl);
@@ -247,9 +247,9 @@ namespace Remoter
             tbl.Columns.Add("ConfigCrc", System.Type.GetType("System.UInt32"));
 
             byte[] a = Encoding.ASCII.GetBytes(version.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            ar += GetCrc(a);
+            configCrc += GetCrc(a);
 
-            tbl.Rows.Add(new object[] { version, ar });
+            tbl.Rows.Add(new object[] { version, configCrc });
             ds.Tables.Add(tbl);
 
             try

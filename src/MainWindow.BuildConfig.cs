@@ -269,34 +269,33 @@ namespace Remoter
         /// <summary>
         /// flags selects which parts of the event are printed. Bit 7 is the event type name, 6 the
         /// CID, 5 the partition and zone, 4 the phones T1-T4, 3 the audio, 2 K1/K2, 1 the SMS
-        /// targets and text, and 0 the relays R1-R4. Parts are joined with ", ". isFirst actually
-        /// means "something has already been written".
+        /// targets and text, and 0 the relays R1-R4. Parts are joined with ", ".
         /// </summary>
         private string EventToString(int flags, AlarmEventControlDescriptor aecd)
         {
             var sb = new StringBuilder();
             ResourceDictionary rd = new AlarmEventControl().Resources;
-            bool isFirst = false;
+            bool isAnyWritten = false;
             if (isFlagsSet(flags, 7))
             {
                 EventTypeDescriptor etd = EventTypeDescriptor.FindByEventId(aecd.EventDescriptor.EventId);
                 if (etd != null)
                 {
-                    if (isFirst) sb.Append(", ");
-                    isFirst = true;
+                    if (isAnyWritten) sb.Append(", ");
+                    isAnyWritten = true;
                     sb.Append(etd.Name);
                 }
             }
             if (isFlagsSet(flags, 6))
             {
-                if (isFirst) sb.Append(", ");
-                isFirst = true;
+                if (isAnyWritten) sb.Append(", ");
+                isAnyWritten = true;
                 sb.AppendFormat("CID:{0}", Encoding.ASCII.GetString(aecd.EventDescriptor.Cid));
             }
             if (isFlagsSet(flags, 5))
             {
-                if (isFirst) sb.Append(", ");
-                isFirst = true;
+                if (isAnyWritten) sb.Append(", ");
+                isAnyWritten = true;
                 // This part writes its own ", " between partition and zone, so it adds two items.
                 sb.AppendFormat("{0}:{1}, ", Translate.GetValue("expPartition", "Text"), Encoding.ASCII.GetString(aecd.EventDescriptor.PartitionCode));
                 sb.AppendFormat("{0}:{1}", Translate.GetValue("expZone", "Text"), Encoding.ASCII.GetString(aecd.EventDescriptor.Zone));
@@ -305,15 +304,15 @@ namespace Remoter
             {
                 for (int i = 0; i < 4; i++)
                 {
-                    if (isFirst) sb.Append(", ");
-                    isFirst = true;
+                    if (isAnyWritten) sb.Append(", ");
+                    isAnyWritten = true;
                     sb.AppendFormat("T{0}:{1}", i + 1, AlarmEventControl.IsPhoneEnabled(aecd.EventDescriptor.Flags, i) ? Translate.GetValue("stateOn", "Text") : "-");
                 }
             }
             if (isFlagsSet(flags, 3))
             {
-                if (isFirst) sb.Append(", ");
-                isFirst = true;
+                if (isAnyWritten) sb.Append(", ");
+                isAnyWritten = true;
                 // AudioIndex is zero-based, while the translation keys start at arrayAudio1.
                 string data = (string)Translate.GetValue(string.Format("arrayAudio{0}", aecd.EventDescriptor.AudioIndex + 1), "Content");
                 sb.AppendFormat("{0}", data);
@@ -322,8 +321,8 @@ namespace Remoter
             {
                 for (int i = 0; i < 2; i++)
                 {
-                    if (isFirst) sb.Append(", ");
-                    isFirst = true;
+                    if (isAnyWritten) sb.Append(", ");
+                    isAnyWritten = true;
                     sb.AppendFormat("K{0}:{1}", i + 1, AlarmEventControl.IsRemMonEnabled(aecd.EventDescriptor.Flags, i) ? Translate.GetValue("stateOn", "Text") : "-");
                 }
             }
@@ -332,12 +331,12 @@ namespace Remoter
             {
                 for (int i = 0; i < 4; i++)
                 {
-                    if (isFirst) sb.Append(", ");
-                    isFirst = true;
+                    if (isAnyWritten) sb.Append(", ");
+                    isAnyWritten = true;
                     sb.AppendFormat("S{0}:{1}", i + 1, AlarmEventControl.IsSmsEnabled(aecd.EventDescriptor.Flags, i) ? Translate.GetValue("stateOn", "Text") : "-");
                 }
-                if (isFirst) sb.Append(", ");
-                isFirst = true;
+                if (isAnyWritten) sb.Append(", ");
+                isAnyWritten = true;
                 sb.Append("SMS:");
                 if (AlarmEventControl.IsSmsEnabled(aecd.EventDescriptor.Flags))
                 {
@@ -352,8 +351,8 @@ namespace Remoter
             {
                 for (int i = 0; i < 4; i++)
                 {
-                    if (isFirst) sb.Append(", ");
-                    isFirst = true;
+                    if (isAnyWritten) sb.Append(", ");
+                    isAnyWritten = true;
                     sb.AppendFormat("R{0}:", i + 1);
                     if (AlarmEventControl.IsRelayEnabled(aecd.EventDescriptor.Flags, i))
                     {
@@ -541,92 +540,92 @@ namespace Remoter
 
             // The summary text is built only from the current UI values and translated labels. It
             // plays no part in the entries sent to the device.
-            var versionSb = new StringBuilder();
-            versionSb.AppendLine(gbStateReports.Header.ToString());
-            versionSb.AppendLine(string.Format("    {0} {1} - {2}", tbTempMinMax.Text, nudTempMin.Value, nudTempMax.Value));
-            versionSb.AppendLine(string.Format("    {0} {1} {2}", tbTestRep.Text, nudTestPeriod.Value, tbTestPeriodHours.Text));
-            versionSb.AppendLine(string.Format("    {0} {1:00}:{2:00}", tbTestRepTime.Text, tpTestRepTime.Hour, tpTestRepTime.Minute));
-            versionSb.AppendLine();
+            var summarySb = new StringBuilder();
+            summarySb.AppendLine(gbStateReports.Header.ToString());
+            summarySb.AppendLine(string.Format("    {0} {1} - {2}", tbTempMinMax.Text, nudTempMin.Value, nudTempMax.Value));
+            summarySb.AppendLine(string.Format("    {0} {1} {2}", tbTestRep.Text, nudTestPeriod.Value, tbTestPeriodHours.Text));
+            summarySb.AppendLine(string.Format("    {0} {1:00}:{2:00}", tbTestRepTime.Text, tpTestRepTime.Hour, tpTestRepTime.Minute));
+            summarySb.AppendLine();
             // The GSM-aid layout shows outgoing numbers and a single nurse code. The other layout
             // shows K1/K2, incoming numbers and four nurse codes.
             if (!isGsmAid)
             {
-                versionSb.AppendLine(gpRemMon.Header.ToString());
-                versionSb.AppendLine(string.Format("    K1: {0}", ngcK1.ContentString.Length > 0 ? ngcK1.ContentString : "-"));
-                versionSb.AppendLine(string.Format("    K2: {0}", ngcK2.ContentString.Length > 0 ? ngcK2.ContentString : "-"));
-                versionSb.AppendLine(string.Format("    {0}: {1}", cbxEitherK.Content, (cbxEitherK.IsChecked.HasValue && cbxEitherK.IsChecked.Value) ? Translate.GetValue("stateYes", "Text") : Translate.GetValue("stateNo", "Text")));
-                versionSb.AppendLine();
+                summarySb.AppendLine(gpRemMon.Header.ToString());
+                summarySb.AppendLine(string.Format("    K1: {0}", ngcK1.ContentString.Length > 0 ? ngcK1.ContentString : "-"));
+                summarySb.AppendLine(string.Format("    K2: {0}", ngcK2.ContentString.Length > 0 ? ngcK2.ContentString : "-"));
+                summarySb.AppendLine(string.Format("    {0}: {1}", cbxEitherK.Content, (cbxEitherK.IsChecked.HasValue && cbxEitherK.IsChecked.Value) ? Translate.GetValue("stateYes", "Text") : Translate.GetValue("stateNo", "Text")));
+                summarySb.AppendLine();
             }
             if (isGsmAid)
             {
-                versionSb.AppendLine(gbOutCallPhoneNums.Header.ToString());
-                versionSb.AppendLine(string.Format("    1: {0}", ngcTOut1.ContentString.Length > 0 ? ngcTOut1.ContentString : "-"));
-                versionSb.AppendLine(string.Format("    2: {0}", ngcTOut2.ContentString.Length > 0 ? ngcTOut2.ContentString : "-"));
-                versionSb.AppendLine(string.Format("    3: {0}", ngcTOut3.ContentString.Length > 0 ? ngcTOut3.ContentString : "-"));
-                versionSb.AppendLine(string.Format("    4: {0}", ngcTOut4.ContentString.Length > 0 ? ngcTOut4.ContentString : "-"));
-                versionSb.AppendLine();
+                summarySb.AppendLine(gbOutCallPhoneNums.Header.ToString());
+                summarySb.AppendLine(string.Format("    1: {0}", ngcTOut1.ContentString.Length > 0 ? ngcTOut1.ContentString : "-"));
+                summarySb.AppendLine(string.Format("    2: {0}", ngcTOut2.ContentString.Length > 0 ? ngcTOut2.ContentString : "-"));
+                summarySb.AppendLine(string.Format("    3: {0}", ngcTOut3.ContentString.Length > 0 ? ngcTOut3.ContentString : "-"));
+                summarySb.AppendLine(string.Format("    4: {0}", ngcTOut4.ContentString.Length > 0 ? ngcTOut4.ContentString : "-"));
+                summarySb.AppendLine();
             }
             else
             {
-                versionSb.AppendLine(gbInCallPhoneNums.Header.ToString());
-                versionSb.AppendLine(string.Format("    1: {0}", ngcTIn1.ContentString.Length > 0 ? ngcTIn1.ContentString : "-"));
-                versionSb.AppendLine(string.Format("    2: {0}", ngcTIn2.ContentString.Length > 0 ? ngcTIn2.ContentString : "-"));
-                versionSb.AppendLine(string.Format("    3: {0}", ngcTIn3.ContentString.Length > 0 ? ngcTIn3.ContentString : "-"));
-                versionSb.AppendLine(string.Format("    4: {0}", ngcTIn4.ContentString.Length > 0 ? ngcTIn4.ContentString : "-"));
-                versionSb.AppendLine();
+                summarySb.AppendLine(gbInCallPhoneNums.Header.ToString());
+                summarySb.AppendLine(string.Format("    1: {0}", ngcTIn1.ContentString.Length > 0 ? ngcTIn1.ContentString : "-"));
+                summarySb.AppendLine(string.Format("    2: {0}", ngcTIn2.ContentString.Length > 0 ? ngcTIn2.ContentString : "-"));
+                summarySb.AppendLine(string.Format("    3: {0}", ngcTIn3.ContentString.Length > 0 ? ngcTIn3.ContentString : "-"));
+                summarySb.AppendLine(string.Format("    4: {0}", ngcTIn4.ContentString.Length > 0 ? ngcTIn4.ContentString : "-"));
+                summarySb.AppendLine();
             }
-            versionSb.AppendLine(gbOtherOpts.Header.ToString());
-            versionSb.AppendLine(string.Format("    {0}: {1}", cbxLowBattEvent.Content, (cbxLowBattEvent.IsChecked.HasValue && cbxLowBattEvent.IsChecked.Value) ? Translate.GetValue("stateYes", "Text") : Translate.GetValue("stateNo", "Text")));
-            versionSb.AppendLine(string.Format("    {0} {1}", tbRingLength.Text, tbIncomingCallRingerDuration.Text));
-            versionSb.AppendLine(string.Format("    {0} {1}", tbRingVolume.Text, tbIncomingCallRingerVolume.Text));
+            summarySb.AppendLine(gbOtherOpts.Header.ToString());
+            summarySb.AppendLine(string.Format("    {0}: {1}", cbxLowBattEvent.Content, (cbxLowBattEvent.IsChecked.HasValue && cbxLowBattEvent.IsChecked.Value) ? Translate.GetValue("stateYes", "Text") : Translate.GetValue("stateNo", "Text")));
+            summarySb.AppendLine(string.Format("    {0} {1}", tbRingLength.Text, tbIncomingCallRingerDuration.Text));
+            summarySb.AppendLine(string.Format("    {0} {1}", tbRingVolume.Text, tbIncomingCallRingerVolume.Text));
             if (isGsmAid)
             {
-                versionSb.AppendLine(string.Format("    {0} {1}", tbButtonPushTime.Text, nudButtonPushTime.Value));
-                versionSb.AppendLine(string.Format("    {0} {1}", tbNumArmletLostTimeout.Text, tbNumArmletLostTimeoutValue.Text));
+                summarySb.AppendLine(string.Format("    {0} {1}", tbButtonPushTime.Text, nudButtonPushTime.Value));
+                summarySb.AppendLine(string.Format("    {0} {1}", tbNumArmletLostTimeout.Text, tbNumArmletLostTimeoutValue.Text));
             }
             else
             {
-                versionSb.AppendLine(string.Format("    {0} {1}", tbMaxCallDuration.Text, tbCallDuration.Text));
-                versionSb.AppendLine(string.Format("    {0} \"{1}\"", tbUserId.Text, ngcUserId.ContentString.Trim()));
-                versionSb.AppendLine(string.Format("    {0} {1} {2}", tbButtonPushTime.Text, nudButtonPushTime.Value, Translate.GetValue("sliderSecond", "Text")));
-                versionSb.AppendLine(string.Format("    {0} {1}", tbNumArmletLostTimeout.Text, tbNumArmletLostTimeoutValue.Text));
+                summarySb.AppendLine(string.Format("    {0} {1}", tbMaxCallDuration.Text, tbCallDuration.Text));
+                summarySb.AppendLine(string.Format("    {0} \"{1}\"", tbUserId.Text, ngcUserId.ContentString.Trim()));
+                summarySb.AppendLine(string.Format("    {0} {1} {2}", tbButtonPushTime.Text, nudButtonPushTime.Value, Translate.GetValue("sliderSecond", "Text")));
+                summarySb.AppendLine(string.Format("    {0} {1}", tbNumArmletLostTimeout.Text, tbNumArmletLostTimeoutValue.Text));
             }
-            versionSb.AppendLine();
+            summarySb.AppendLine();
             if (isGsmAid)
             {
-                versionSb.AppendLine(string.Format("{0}: {1}", gbNurseCode.Header.ToString(), ngcRFID1.ContentString.Length > 0 ? ngcRFID1.ContentString : "-"));
-                versionSb.AppendLine();
+                summarySb.AppendLine(string.Format("{0}: {1}", gbNurseCode.Header.ToString(), ngcRFID1.ContentString.Length > 0 ? ngcRFID1.ContentString : "-"));
+                summarySb.AppendLine();
             }
             else
             {
-                versionSb.AppendLine(gbNurseCode.Header.ToString());
-                versionSb.AppendLine(string.Format("    1: {0}", ngcRFID1.ContentString.Length > 0 ? ngcRFID1.ContentString : "-"));
-                versionSb.AppendLine(string.Format("    2: {0}", ngcRFID2.ContentString.Length > 0 ? ngcRFID2.ContentString : "-"));
-                versionSb.AppendLine(string.Format("    3: {0}", ngcRFID3.ContentString.Length > 0 ? ngcRFID3.ContentString : "-"));
-                versionSb.AppendLine(string.Format("    4: {0}", ngcRFID4.ContentString.Length > 0 ? ngcRFID4.ContentString : "-"));
-                versionSb.AppendLine();
+                summarySb.AppendLine(gbNurseCode.Header.ToString());
+                summarySb.AppendLine(string.Format("    1: {0}", ngcRFID1.ContentString.Length > 0 ? ngcRFID1.ContentString : "-"));
+                summarySb.AppendLine(string.Format("    2: {0}", ngcRFID2.ContentString.Length > 0 ? ngcRFID2.ContentString : "-"));
+                summarySb.AppendLine(string.Format("    3: {0}", ngcRFID3.ContentString.Length > 0 ? ngcRFID3.ContentString : "-"));
+                summarySb.AppendLine(string.Format("    4: {0}", ngcRFID4.ContentString.Length > 0 ? ngcRFID4.ContentString : "-"));
+                summarySb.AppendLine();
             }
-            versionSb.AppendLine(gbReminderTiming.Header.ToString());
-            versionSb.AppendLine(string.Format("    {0} {1}", tbNumRemRepetition.Text, nudRemRep.Value));
-            versionSb.AppendLine(string.Format("    {0} {1}", tbRemGap.Text, nudRemRepGap.Value));
-            versionSb.AppendLine(string.Format("    1: {0}", cbxRemEnable1.IsChecked.HasValue && cbxRemEnable1.IsChecked.Value ? string.Format("{0:00}:{1:00}", tpRemTime1.Hour, tpRemTime1.Minute) : "-"));
-            versionSb.AppendLine(string.Format("    2: {0}", cbxRemEnable2.IsChecked.HasValue && cbxRemEnable2.IsChecked.Value ? string.Format("{0:00}:{1:00}", tpRemTime2.Hour, tpRemTime2.Minute) : "-"));
-            versionSb.AppendLine(string.Format("    3: {0}", cbxRemEnable3.IsChecked.HasValue && cbxRemEnable3.IsChecked.Value ? string.Format("{0:00}:{1:00}", tpRemTime3.Hour, tpRemTime3.Minute) : "-"));
-            versionSb.AppendLine(string.Format("    4: {0}", cbxRemEnable4.IsChecked.HasValue && cbxRemEnable4.IsChecked.Value ? string.Format("{0:00}:{1:00}", tpRemTime4.Hour, tpRemTime4.Minute) : "-"));
-            versionSb.AppendLine();
+            summarySb.AppendLine(gbReminderTiming.Header.ToString());
+            summarySb.AppendLine(string.Format("    {0} {1}", tbNumRemRepetition.Text, nudRemRep.Value));
+            summarySb.AppendLine(string.Format("    {0} {1}", tbRemGap.Text, nudRemRepGap.Value));
+            summarySb.AppendLine(string.Format("    1: {0}", cbxRemEnable1.IsChecked.HasValue && cbxRemEnable1.IsChecked.Value ? string.Format("{0:00}:{1:00}", tpRemTime1.Hour, tpRemTime1.Minute) : "-"));
+            summarySb.AppendLine(string.Format("    2: {0}", cbxRemEnable2.IsChecked.HasValue && cbxRemEnable2.IsChecked.Value ? string.Format("{0:00}:{1:00}", tpRemTime2.Hour, tpRemTime2.Minute) : "-"));
+            summarySb.AppendLine(string.Format("    3: {0}", cbxRemEnable3.IsChecked.HasValue && cbxRemEnable3.IsChecked.Value ? string.Format("{0:00}:{1:00}", tpRemTime3.Hour, tpRemTime3.Minute) : "-"));
+            summarySb.AppendLine(string.Format("    4: {0}", cbxRemEnable4.IsChecked.HasValue && cbxRemEnable4.IsChecked.Value ? string.Format("{0:00}:{1:00}", tpRemTime4.Hour, tpRemTime4.Minute) : "-"));
+            summarySb.AppendLine();
             if (alarmEventControlDescriptors.Count > 0)
             {
-                versionSb.AppendLine(tiOwnEvents.Header.ToString());
+                summarySb.AppendLine(tiOwnEvents.Header.ToString());
                 for (int i = 0; i < alarmEventControlDescriptors.Count; i++)
                 {
                     AlarmEventControlDescriptor aecd = alarmEventControlDescriptors[i];
                     // The GSM-aid layout prints 0x92 (type, phones, SMS). The other layout prints
                     // 0x84 (type, K1/K2).
-                    versionSb.AppendLine(string.Format("    {0}: {1}", i + 1, EventToString(isGsmAid ? 0x92 : 0x84, aecd)));
+                    summarySb.AppendLine(string.Format("    {0}: {1}", i + 1, EventToString(isGsmAid ? 0x92 : 0x84, aecd)));
                 }
             }
-            versionSb.AppendLine();
-            cb.Summary = versionSb.ToString();
+            summarySb.AppendLine();
+            cb.Summary = summarySb.ToString();
             return cb;
         }
 

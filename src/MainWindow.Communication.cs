@@ -198,11 +198,11 @@ namespace Remoter
 					}
 					// The required client version comes as major and minor bytes and is compared
 					// as a decimal. Example: bytes 2 and 5 give 2.05.
-					decimal fwFromFile = Convert.ToDecimal(comHandler.RequiredRemoterVersionForFw[0]) + Convert.ToDecimal(comHandler.RequiredRemoterVersionForFw[1]) / 100;
+					decimal requiredVersion = Convert.ToDecimal(comHandler.RequiredRemoterVersionForFw[0]) + Convert.ToDecimal(comHandler.RequiredRemoterVersionForFw[1]) / 100;
 					if (isNeedUpdate == false)
 					{
 
-						if (fwFromFile > this.Version)
+						if (requiredVersion > this.Version)
 						{
 							isNeedUpdate = true;
 							if (MessageBox.Show(Translate.GetValue("msgNeedUpdate","Message"), "Remoter", MessageBoxButton.YesNo) == MessageBoxResult.Yes)

@@ -729,7 +729,7 @@ namespace Remoter
                 alarmEventControlDescriptors.Clear();
                 for (int i = 0; i < numZone * 2; i++)
                 {
-                    alarmEventControlDescriptors.Add(CreateDefaultAlarmEventDestriptor(new EventMatrix(i,
+                    alarmEventControlDescriptors.Add(CreateDefaultAlarmEventDescriptor(new EventMatrix(i,
                         Encoding.ASCII.GetBytes("****"),
                         Encoding.ASCII.GetBytes("**"),
                         Encoding.ASCII.GetBytes("***"),
@@ -788,7 +788,7 @@ namespace Remoter
                     EventTypeDescriptor etd = EventTypeDescriptor.FindByIndex(i, true);
                     if (etd.IsShowInComboBox)
                     {
-                        alarmEventControlDescriptors.Add(CreateDefaultAlarmEventDestriptor(new EventMatrix(etd.EventId,
+                        alarmEventControlDescriptors.Add(CreateDefaultAlarmEventDescriptor(new EventMatrix(etd.EventId,
                             etd.Cid,
                             Encoding.ASCII.GetBytes("**"),
                             Encoding.ASCII.GetBytes("***"),
@@ -957,7 +957,7 @@ namespace Remoter
             gbUpdate.IsEnabled = true;
         }
         #endregion
-        #region LN
+        #region Language
 
         public ObservableCollection<LanguageDescriptor> LanguageDescriptors
         {

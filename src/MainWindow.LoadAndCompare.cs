@@ -321,7 +321,7 @@ namespace Remoter
 					tbxStateMessages.ScrollToEnd();
 			}
 		}
-		private AlarmEventControlDescriptor CreateDefaultAlarmEventDestriptor(EventMatrix em)
+		private AlarmEventControlDescriptor CreateDefaultAlarmEventDescriptor(EventMatrix em)
 		{
 			if (em.EventId == 900)
 				return new AlarmEventControlDescriptor(em, isVisiblePartCode, isVisibleCid, isVisibleZone, isVisiblePhones, isVisibleMonStation, isVisibleGprs, isVisibleAudioIndex, isVisibleSms, isVisibleRelays, true);
@@ -351,7 +351,7 @@ namespace Remoter
 							foreach (EventMatrix em in emb.EventMatrices)
 							{
 								em.IsShowDefault = false;
-								alarmEventControlDescriptors.Add(CreateDefaultAlarmEventDestriptor(em));
+								alarmEventControlDescriptors.Add(CreateDefaultAlarmEventDescriptor(em));
 							}
 							// Renumbers all descriptors from 1 after each EVM array. Several EVM
 							// arrays therefore add to one continuous list.

@@ -16,9 +16,9 @@ namespace Remoter
             byte[] a = new byte[sizeof(Int32)];
 
             // Seconds of this machine's wall clock since 1970-01-01 00:00, as the module keeps its clock.
-            DateTime ses = new DateTime(1970, 1, 1, 0, 0, 0);
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);
 
-            long unixTime = (dt.Ticks - ses.Ticks) / 10000000;
+            long unixTime = (dt.Ticks - epoch.Ticks) / 10000000;
 
             a[0] = (byte)((unixTime >> 0) & 0xFF);
             a[1] = (byte)((unixTime >> 8) & 0xFF);

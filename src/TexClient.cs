@@ -335,8 +335,7 @@ namespace Remoter
             byte[] packet = PreparePacket(0, true);
             packet[10] = 0;
             Debug.WriteLine("********** Send: TEST ACK");
-            bool opt = SendPacket(packet, true);
-            if (opt)
+            if (SendPacket(packet, true))
             {
                 bool hasEcho = false;
                 double echo = 0;

@@ -17,7 +17,7 @@ namespace Remoter
         /// or a typed 99.
         /// </summary>
         public static readonly DependencyProperty HourProperty = DependencyProperty.Register("Hour", typeof(int), typeof(TimePicker),
-            new UIPropertyMetadata(0, new PropertyChangedCallback(HourProperyChanged),
+            new UIPropertyMetadata(0, new PropertyChangedCallback(HourPropertyChanged),
                 new CoerceValueCallback(delegate (DependencyObject d, object value) { return Math.Min(Math.Max((int)value, 0), 23); })));
 
 
@@ -25,7 +25,7 @@ namespace Remoter
         /// Minute behaves like Hour and is coerced to 0..59.
         /// </summary>
         public static readonly DependencyProperty MinuteProperty = DependencyProperty.Register("Minute", typeof(int), typeof(TimePicker),
-            new UIPropertyMetadata(0, new PropertyChangedCallback(MinuteProperyChanged),
+            new UIPropertyMetadata(0, new PropertyChangedCallback(MinutePropertyChanged),
                 new CoerceValueCallback(delegate (DependencyObject d, object value) { return Math.Min(Math.Max((int)value, 0), 59); })));
 
         /// <summary>
@@ -98,13 +98,13 @@ namespace Remoter
         /// <summary>
         /// Formats with two digits and clamps for display; for example Hour = 7 shows "07".
         /// </summary>
-        private static void HourProperyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void HourPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             TimePicker upDown = d as TimePicker;
             upDown.tbxHour.Text = string.Format("{0:00}", Math.Min(Math.Max(upDown.Hour, 0), 23));
         }
 
-        private static void MinuteProperyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void MinutePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             TimePicker upDown = d as TimePicker;
             upDown.tbxMinute.Text = string.Format("{0:00}", Math.Min(Math.Max(upDown.Minute, 0), 59));
@@ -152,7 +152,7 @@ namespace Remoter
         /// typed at position 0, the caret steps forward so the next digit goes into the second
         /// place.
         /// </summary>
-        private static void AdjustCarretIndexOrMoveToNeighbour(TextBox current, int caretIndex, TextBox neighbour)
+        private static void AdjustCaretIndexOrMoveToNeighbour(TextBox current, int caretIndex, TextBox neighbour)
         {
             if (caretIndex >= 1 && neighbour != null)
             {
@@ -172,23 +172,23 @@ namespace Remoter
         /// </summary>
         private static string AdjustText(TextBox textBox, string newText)
         {
-            string strHour = string.Empty;
+            string adjustedText = string.Empty;
             if (textBox.Text.Length == 2)
             {
                 if (textBox.CaretIndex == 0 || textBox.SelectionLength == textBox.Text.Length)
                 {
-                    strHour = newText + textBox.Text[1].ToString();
+                    adjustedText = newText + textBox.Text[1].ToString();
                 }
                 else
                 {
-                    strHour = textBox.Text[0].ToString() + newText;
+                    adjustedText = textBox.Text[0].ToString() + newText;
                 }
             }
             else
             {
-                strHour = textBox.CaretIndex == 0 ? newText + textBox.Text : textBox.Text + newText;
+                adjustedText = textBox.CaretIndex == 0 ? newText + textBox.Text : textBox.Text + newText;
             }
-            return strHour;
+            return adjustedText;
         }
 
         /// <summary>
@@ -342,7 +342,7 @@ namespace Remoter
                 Hour = newHour;
             }
 
-            TimePicker.AdjustCarretIndexOrMoveToNeighbour(tbxHour, caretIndex, tbxMinute);
+            TimePicker.AdjustCaretIndexOrMoveToNeighbour(tbxHour, caretIndex, tbxMinute);
             e.Handled = true;
         }
 
@@ -387,7 +387,7 @@ namespace Remoter
                 Minute = newMinute;
             }
 
-            TimePicker.AdjustCarretIndexOrMoveToNeighbour(tbxMinute, caretIndex, null);
+            TimePicker.AdjustCaretIndexOrMoveToNeighbour(tbxMinute, caretIndex, null);
             e.Handled = true;
         }
 
