@@ -275,10 +275,10 @@ namespace Remoter
 
                         if (recvHeader != null)
                         {
-                            int readInterval = (int)((TimeSpan)(DateTime.Now - readStarted)).TotalMilliseconds;
+                            int readInterval = (int)(DateTime.Now - readStarted).TotalMilliseconds;
                             int readTime = Math.Max(ctoms - readInterval, timeOutMs);
                             DataHeader.RemoterDataType remoterDataType = (DataHeader.RemoterDataType)recvHeader.Type;
-                            rxBuffer = deviceConnector.Read((int)recvHeader.Size, readTime);
+                            rxBuffer = deviceConnector.Read(recvHeader.Size, readTime);
 
                             if (rxBuffer != null)
                             {

@@ -70,7 +70,7 @@ namespace Remoter
                         switch (type)
                         {
                             case ConfigBase.RemoterConfigType.REMOTER_CONFIG_TYPE_ARRAY:
-                                int len = (int)array[index++];
+                                int len = array[index++];
                                 byte[] t = new byte[len];
                                 Array.Copy(array, index, t, 0, len);
                                 index += len;

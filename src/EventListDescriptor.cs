@@ -44,23 +44,23 @@ namespace Remoter
                 char c = (flags & EventListItem.EventFlags.NeedToHandle) != 0 ? '-' : '?';
                 if ((flags & EventListItem.EventFlags.Handled) == 0)
                 {
-                    c = (char)'*';
+                    c = '*';
                 }
                 if ((flags & EventListItem.EventFlags.Stopped) == 0)
                 {
-                    c = (char)'S';
+                    c = 'S';
                 }
                 if ((flags & EventListItem.EventFlags.TimeOut) == 0)
                 {
-                    c = (char)'T';
+                    c = 'T';
                 }
                 if ((flags & EventListItem.EventFlags.Skipped) == 0)
                 {
-                    c = (char)'R';
+                    c = 'R';
                 }
                 if ((flags & EventListItem.EventFlags.Skip) == 0)
                 {
-                    c = (char)'X';
+                    c = 'X';
                 }
                 eventTypesList.Add(c);
             }

@@ -314,8 +314,7 @@ namespace Remoter
                 if (isAnyWritten) sb.Append(", ");
                 isAnyWritten = true;
                 // AudioIndex is zero-based, while the translation keys start at arrayAudio1.
-                string data = (string)Translate.GetValue(string.Format("arrayAudio{0}", aecd.EventDescriptor.AudioIndex + 1), "Content");
-                sb.AppendFormat("{0}", data);
+                sb.Append(Translate.GetValue(string.Format("arrayAudio{0}", aecd.EventDescriptor.AudioIndex + 1), "Content"));
             }
             if (isFlagsSet(flags, 2))
             {
@@ -358,8 +357,7 @@ namespace Remoter
                     {
                         // RelayMode is cast to int and shifted by one to pick the arrayRelaysN
                         // text.
-                        string data = (string)Translate.GetValue(string.Format("arrayRelays{0}", (int)aecd.EventDescriptor.RelayInfo[i].RelayMode + 1), "Content");
-                        sb.AppendFormat("{0}", data);
+                        sb.Append(Translate.GetValue(string.Format("arrayRelays{0}", (int)aecd.EventDescriptor.RelayInfo[i].RelayMode + 1), "Content"));
                         if (aecd.EventDescriptor.RelayInfo[i].RelayMode == EventMatrix.RelayModes.MonoStable)
                         {
                             // MonoStable_Ms is shown in seconds. For example, 1500 ms prints as

@@ -269,7 +269,7 @@ namespace Remoter
 									{
 										windowModuleConfig.ShowDialog();
 										return null;
-									}), (object)new object[] { });
+									}), new object[] { });
 
 					}
 				}
@@ -282,9 +282,7 @@ namespace Remoter
 						ConfigToScreen(comHandler.ConfigBuilder);
 					else
 					{
-						ConfigBuilder customConfig = BuildConfig(false);
-						ConfigBuilder readedFromDeviceConfig = comHandler.ConfigBuilder;
-						CompareConfig(customConfig, readedFromDeviceConfig);
+						CompareConfig(BuildConfig(false), comHandler.ConfigBuilder);
 
 
 					}
@@ -464,8 +462,7 @@ namespace Remoter
 									pbCom.Maximum = 1;
 									pbCom.Value = 1;
 								}
-								Dictionary<string, object> gprsSettings = ParseGprsSettings(comHandler.FileBuilder.FileArray.ToArray());
-								DisplayGprsSettings(gprsSettings);
+								DisplayGprsSettings(ParseGprsSettings(comHandler.FileBuilder.FileArray.ToArray()));
 							}
 							EnableControls(null, true);
 
@@ -710,7 +707,7 @@ namespace Remoter
 			}
 			else
 			{
-				RemoterMessage(string.Format("Connection error!\r\n"));
+				RemoterMessage("Connection error!\r\n");
 				SetDisconnectedStatus();
 
 			}
@@ -789,7 +786,7 @@ namespace Remoter
 							{
 								comHandler_CommandFinishedEvent(ComCommand.COM_CMD_AT_CHECK, CommandStatus.CONNECTION_ERROR, 0);
 								return null;
-							}), (object)new object[] { });
+							}), new object[] { });
 
 					}
 

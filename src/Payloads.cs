@@ -996,7 +996,7 @@ namespace Remoter
 
                     try
                     {
-                        payload.firmwareDate = new DateTime((short)((array[pos + 1] << 8) | (array[pos + 0])), (byte)array[pos + 2], (byte)array[pos + 3]);
+                        payload.firmwareDate = new DateTime((short)((array[pos + 1] << 8) | (array[pos + 0])), array[pos + 2], array[pos + 3]);
                     }
                     catch
                     {

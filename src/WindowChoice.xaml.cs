@@ -33,12 +33,12 @@ namespace Remoter
             Version version = Assembly.GetExecutingAssembly().GetName().Version;
             // The version is shown as Major.Minor with two decimals; for example 3.7 gives (300 +
             // 7) / 100 = 3.07.
-            decimal dVersion = (System.Convert.ToDecimal((version.Major * 100) + version.Minor) / 100);
+            decimal dVersion = System.Convert.ToDecimal((version.Major * 100) + version.Minor) / 100;
             this.Title = string.Format(CultureInfo.InvariantCulture, "{0} Remoter v{1:N2}",
-                new object[] { "easyAID", dVersion });
+                MainWindow.ProductName, dVersion);
 
             string[] languageIds = LanguageContext.GetLanguageIds();
-            var defaultLanguageId = null as string;
+            string defaultLanguageId = null;
             var keyRemoter = Registry.CurrentUser.OpenSubKey(MainWindow.SettingsPath);
             if (keyRemoter != null)
             {
