@@ -28,16 +28,16 @@ namespace Remoter
         {
             EventListBuilder elb = null;
 
-            int eventCount = array.Length / 54;
+            int eventCount = array.Length / EventListItem.Length;
 
-            if (array.Length == eventCount * 54)
+            if (array.Length == eventCount * EventListItem.Length)
             {
                 elb = new EventListBuilder();
 
-                byte[] temp = new byte[54];
+                byte[] temp = new byte[EventListItem.Length];
                 for (int i = 0; i < eventCount; i++)
                 {
-                    Array.Copy(array, 54 * i, temp, 0, 54);
+                    Array.Copy(array, EventListItem.Length * i, temp, 0, EventListItem.Length);
                     elb.Add(EventListItem.FromArray(temp));
                 }
             }

@@ -428,11 +428,11 @@ namespace Remoter
             cb.AddRange(eventMatrixArrays);
             // Unused event matrix slots are sent as empty arrays. For example, 3 events give
             // EVM00-EVM02 with data and EVM03-EVM25 empty.
-            for (int i = eventMatrixArrays.Length; i < 26; i++)
+            for (int i = eventMatrixArrays.Length; i < numEventMatrices; i++)
             {
                 cb.Add(new ConfigArray(string.Format("EVM{0:00}", i), new byte[0]));
             }
-            for (int i = 0; i < 26; i++)
+            for (int i = 0; i < numSmsText; i++)
             {
                 string s = string.Empty;
                 // Slots beyond the event count, and events with SMS disabled, get an empty text.
