@@ -43,18 +43,18 @@ namespace Remoter
                 }
                 else if (c is ConfigU8)
                 {
-                    ConfigU8 ca = c as ConfigU8;
-                    gprsConfigs.Add(ca.Name, ca.ConfigValue);
+                    ConfigU8 cu8 = c as ConfigU8;
+                    gprsConfigs.Add(cu8.Name, cu8.ConfigValue);
                 }
                 else if (c is ConfigU16)
                 {
-                    ConfigU16 ca = c as ConfigU16;
-                    gprsConfigs.Add(ca.Name, ca.ConfigValue);
+                    ConfigU16 cu16 = c as ConfigU16;
+                    gprsConfigs.Add(cu16.Name, cu16.ConfigValue);
                 }
                 else if (c is ConfigU32)
                 {
-                    ConfigU32 ca = c as ConfigU32;
-                    gprsConfigs.Add(ca.Name, ca.ConfigValue);
+                    ConfigU32 cu32 = c as ConfigU32;
+                    gprsConfigs.Add(cu32.Name, cu32.ConfigValue);
                 }
             }
             return gprsConfigs;
