@@ -299,14 +299,14 @@ namespace Remoter
         /// With IsNumeric alone, only digits from MinNum to MaxNum are accepted. The default range
         /// is 0 to 9.
         /// </summary>
-        public static readonly DependencyProperty MinNumberProperty = DependencyProperty.Register("MinNum", typeof(int), typeof(NumericGridControl), new PropertyMetadata((int)0));
+        public static readonly DependencyProperty MinNumberProperty = DependencyProperty.Register("MinNum", typeof(int), typeof(NumericGridControl), new PropertyMetadata(0));
         public int MinNum
         {
             get { return (int)GetValue(MinNumberProperty); }
             set { SetValue(MinNumberProperty, value); }
         }
 
-        public static readonly DependencyProperty MaxNumberProperty = DependencyProperty.Register("MaxNum", typeof(int), typeof(NumericGridControl), new PropertyMetadata((int)9));
+        public static readonly DependencyProperty MaxNumberProperty = DependencyProperty.Register("MaxNum", typeof(int), typeof(NumericGridControl), new PropertyMetadata(9));
         public int MaxNum
         {
             get { return (int)GetValue(MaxNumberProperty); }
