@@ -18,7 +18,7 @@ namespace Remoter
             // Seconds of this machine's wall clock since 1970-01-01 00:00, as the module keeps its clock.
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);
 
-            long unixTime = (dt.Ticks - epoch.Ticks) / 10000000;
+            long unixTime = (dt.Ticks - epoch.Ticks) / TimeSpan.TicksPerSecond;
 
             a[0] = (byte)((unixTime >> 0) & 0xFF);
             a[1] = (byte)((unixTime >> 8) & 0xFF);
